@@ -263,4 +263,90 @@ namespace uci
         FILE_TRANSFER = 2,  /// \param arg0 已完成文件字节数\n \param arg1 文件大小
         DEVICE_NOTIFY = 3, /// \param arg0 USB设备事件ID，如果按设备类型划分，需要再次检查USB设备类型\n \param arg1 无
     }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct USBDescriptor
+    {
+        public ushort PID, VID;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct LANDescriptor
+    {
+        public u_IPAddr IP;
+        public ushort Port;
+    }
+
+    /// <summary>
+    /// The command may carry extra input through Data/DataSize (e.g. QParams); the driver sets
+    /// RetCount.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
+    public struct RParams
+    {
+        public string CMDString;
+        public uint RetCount;
+        public uint TimeOut;
+        public IntPtr Data;
+        public uint DataSize;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
+    public struct WParams
+    {
+        public string CMDString;
+        public uint RetCount;
+        public uint TimeOut;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
+    public struct CommandParams
+    {
+        public string CMDString;
+        public uint TimeOut;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
+    public struct WFileParams
+    {
+        public string CMDString;
+        public string FilePath;
+        public uint TimeOut;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
+    public struct RFileParams
+    {
+        public string CMDString;
+        public string FilePath;
+        public uint TimeOut;
+    }
+
+    /// <summary>
+    /// Type holds QueryNodeType values as flags; PVIDs points to PVIDCount values made by
+    /// UCIInterop.CvtPVID, and an empty list matches every node of those types.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct QParams
+    {
+        public QueryNodeType Type;
+        public int PVIDCount;
+        public IntPtr PVIDs;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
+    public struct COMPort
+    {
+        public int Port;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string FriendlyName;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct UCIMSG
+    {
+        public EUCIMSG Msg;
+        public long Arg0;
+        public long Arg1;
+    }
 }
