@@ -51,7 +51,7 @@ namespace uci.Tests
             Assert.Contains("查询到的满足条件的USB设备数量:2", output);
             Assert.Contains("[C:DSO][D:DSO-T][T:USB][PID:0x5537][VID:0x4348][I:0]", output);
             Assert.Contains("[C:DSO][D:DSO-U][T:USB][PID:0x1234][VID:0x5345][I:0]", output);
-            Assert.Contains("0 - COM4 : USB Serial", output);
+            Assert.Contains("0 - COM4 : USB Serial\n", output);
             Assert.Contains("1 - COM9 : Bluetooth Link", output);
             Assert.Contains("[打开设备]成功！", output);
             Assert.Contains("[写参数]成功！", output);

@@ -147,6 +147,8 @@ static void load(void)
         char model[50], sn[50], sig[2][64] = { "", "" };
         int pid, vid, port, off = 0;
         line[strcspn(line, "#\r\n")] = 0;
+        for (size_t n = strlen(line); n && line[n - 1] == ' '; )
+            line[--n] = 0;
         if (ndev < MAXDEV && sscanf(line, " USB %i %i %49s %49s %63s %63s",
                                     &pid, &vid, model, sn, sig[0], sig[1]) >= 5) {
             Device *d = &dev[ndev++];
