@@ -153,6 +153,13 @@ namespace uci.Tests
         [Fact]
         public void CloseAndLastCountedSessionReleaseDriver()
         {
+            // counted while the finalizer thread drops the ones before: the count must come back to 0
+            for (int round = 0; round < 3; round++)
+            {
+                DropCountedSessions(1000000);
+                GC.Collect();
+            }
+            GC.WaitForPendingFinalizers();
             Session s = OpenDso();
             Assert.Equal(0, s.Write("keep;", 42));
             s.Close();
@@ -163,7 +170,7 @@ namespace uci.Tests
             Assert.Equal(42, v);
             other.Close();
 
-            DropCountedSession();
+            DropCountedSessions(1);
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Session fresh = OpenDso();
@@ -172,9 +179,10 @@ namespace uci.Tests
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static void DropCountedSession()
+        static void DropCountedSessions(int count)
         {
-            new Session(true);
+            for (int i = 0; i < count; i++)
+                new Session(true);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 
 namespace uci
 {
@@ -12,7 +13,8 @@ namespace uci
     public class Session
     {
         /// <summary>
-        /// Counts only sessions built with is_count_instance true, and is changed without locking.
+        /// Counts only sessions built with is_count_instance true; changed with Interlocked, since the
+        /// finalizer thread decrements it while other threads build sessions.
         /// </summary>
         static int _instanceCount = 0;
         
@@ -57,7 +59,7 @@ namespace uci
             _is_auto_release_instance = is_count_instance;
             if (_is_auto_release_instance)
             {
-                _instanceCount++;
+                Interlocked.Increment(ref _instanceCount);
             }
             IsExChagned = false;
         }
@@ -71,8 +73,7 @@ namespace uci
             Close();
             if (_is_auto_release_instance)
             {
-                _instanceCount--;
-                if (_instanceCount == 0)
+                if (Interlocked.Decrement(ref _instanceCount) == 0)
                 {
                     UCIInterop.ExInstance();
                 }
@@ -82,10 +83,11 @@ namespace uci
 
         /// <summary>
         /// Returns the native status; Addr is set only on success, and a failed open leaves
-        /// IsOpened false.
+        /// IsOpened false. A handle that is still open is closed first.
         /// </summary>
         public int Open(string addr, uint timeout = 3000)
         {
+            Close();
             int s = UCIInterop.Open(addr, out _Session, timeout);
             IsOpened = UCIInterop.UCISuccess(s);
             if (IsOpened)

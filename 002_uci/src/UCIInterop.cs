@@ -250,13 +250,16 @@ namespace uci
                         ptrNode = IntPtr.Add(ptrNode, size_node);
                     }
                 }
+                // Both blocks are freed by their finalizers, so they must live until here.
+                GC.KeepAlive(p_param);
+                GC.KeepAlive(p_retNode);
             }
             catch (Exception)
             {
+                ret = (int)UciStatus.UCI_ERR;
             }
             
-            // Any exception is swallowed, so the caller only sees the last status (0 if Query
-            // never ran), and readCnt may be left unchanged.
+            // An exception gives UCI_ERR; readCnt may then be left unchanged.
             return ret;
         }
     }
